@@ -1,0 +1,9 @@
+using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
+
+namespace TORBEVIA.Pro.X2.Core {
+    /// <summary>
+    /// For internal use.
+    /// </summary>
+    public delegate Task<int> X2MainMethod<in T>(T api) where T : X2Program;
+}
