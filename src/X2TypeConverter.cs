@@ -14,6 +14,8 @@ using TORBEVIA.Pro.X2.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
+namespace TORBEVIA.Pro.X2.Core;
+
 public static class X2TypeConverter
 {
 	/// <summary>
