@@ -118,9 +118,9 @@ namespace TORBEVIA.Pro.X2.Core
                 }
             }
 
-            // The container is created only when there are cookies, so requests without them carry
-            // no CookieContainer.
-            if (_options.Cookies?.Count > 0)
+            // The container is created when there are cookies to send or response cookies are to be
+            // merged, because a response reports cookies only for a request that has a container.
+            if (_options.Cookies?.Count > 0 || _options.MergeResponseCookies)
             {
                 if (request.CookieContainer == null)
                 {
@@ -409,7 +409,7 @@ namespace TORBEVIA.Pro.X2.Core
                     {
                         // leaveOpen keeps the request stream open so the next parts and the
                         // trailer can still be written.
-                        using (var writer = new StreamWriter(stream, Encoding.UTF8, 1024, leaveOpen: true))
+                        using (var writer = new StreamWriter(stream, new UTF8Encoding(false), 1024, leaveOpen: true))
                         {
                             await writer.WriteAsync(part.PlainTextFileContent);
                         }
@@ -484,14 +484,14 @@ namespace TORBEVIA.Pro.X2.Core
         protected X2HttpContent() { }
 
         /// <summary>
-        /// This only sorts the MIME type into a category; a type with parameters such as ";
-        /// charset" ends up as Unknown.
+        /// This only sorts the MIME type into a category; parameters such as "; charset" are left
+        /// out of the comparison.
         /// </summary>
         public X2HttpContentType ContentType
         {
             get
             {
-                string? mime = MimeType?.Trim().ToLowerInvariant();
+                string? mime = MimeType?.Split(';')[0].Trim().ToLowerInvariant();
 
                 switch (mime)
                 {

@@ -53,8 +53,8 @@ namespace TORBEVIA.Pro.X2.Core
             get
             {
                 CheckDisposed();
-                // Only 200 counts as success; other 2xx codes such as 201 or 204 give false.
-                return _response.StatusCode == HttpStatusCode.OK;
+                // Any 2xx code, such as 200, 201 or 204, counts as success.
+                return (int)_response.StatusCode >= 200 && (int)_response.StatusCode <= 299;
             }
         }
 
