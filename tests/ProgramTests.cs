@@ -10,7 +10,7 @@ namespace TORBEVIA.Pro.X2.Core.Tests
         {
             using var env = new TestEnvironment();
             var calls = new List<string>();
-            var options = new X2Options(new[] { "--env=" + env.Root, "--program=calc", "--context=a:1;'b':\"x\"" })
+            var options = new X2Options(new[] { "--env=" + env.Root, "--program=calc", "--context=a:1;'b':\"x\";c;d:" })
             {
                 BeforeInit = p => { calls.Add("init"); return Task.CompletedTask; },
                 BeforeExit = p => { calls.Add("exit"); return Task.CompletedTask; },
@@ -23,6 +23,8 @@ namespace TORBEVIA.Pro.X2.Core.Tests
             Assert.Equal("calc", program.ProgramName);
             Assert.Equal("1", program.CallerContextAttrs["a"]);
             Assert.Equal("x", program.CallerContextAttrs["B"]);
+            Assert.Null(program.CallerContextAttrs["c"]);
+            Assert.Equal("", program.CallerContextAttrs["d"]);
 
             // An exception from main gives -9999 and an @error output.
             var failing = new X2Program(new[] { "--env=" + env.Root }, api => throw new InvalidOperationException("boom"));
@@ -90,11 +92,12 @@ namespace TORBEVIA.Pro.X2.Core.Tests
             env.AddInput("doc", "File", "file body", contentType: "text/plain", name: "doc.txt");
             env.AddInput("empty", "String", "");
             env.AddInput("bad", "Integer", "abc");
+            env.AddInput("odd", "Color", "red");
 
             await env.RunAsync(async api =>
             {
                 Assert.Equal(
-                    new[] { "bad", "count", "doc", "empty", "flag", "id", "list", "obj", "price", "span", "text", "when" },
+                    new[] { "bad", "count", "doc", "empty", "flag", "id", "list", "obj", "odd", "price", "span", "text", "when" },
                     api.GetInputKeys().OrderBy(k => k));
                 Assert.Equal(2, api.GetValueCount("text"));
                 var doc = api.GetValueMetadata("doc", true);
@@ -122,6 +125,7 @@ namespace TORBEVIA.Pro.X2.Core.Tests
                 var conversion = Assert.Throws<X2ValueConversionException>(() => api.GetValue<int>("bad", true));
                 Assert.Equal("bad", conversion.ValueSource);
                 Assert.Throws<X2ValueConversionException>(() => api.GetValue<bool>("count", true));
+                Assert.Throws<X2SpecViolationException>(() => api.GetValue<string>("odd", false));
 
                 File.WriteAllText(Path.Combine(env.InputDir, "bad.name.0000.content"), "");
                 Assert.Throws<X2SpecViolationException>(() => api.GetInputKeys());
