@@ -127,7 +127,7 @@ namespace TORBEVIA.Pro.X2.Core
                     request.CookieContainer = new CookieContainer();
                 }
 
-                for (int i = 0; i < _options.Cookies.Count; i++)
+                for (int i = 0; i < _options.Cookies?.Count; i++)
                 {
                     request.CookieContainer.Add(_options.Cookies[i]);
                 }
