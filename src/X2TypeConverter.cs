@@ -471,13 +471,13 @@ public static class X2TypeConverter
 			{
 				if(valueType == X2DataType.Timestamp)
 				{
-					result = !string.IsNullOrEmpty(valueText) ? DateTime.Parse(valueText, CultureInfo.InvariantCulture) : (isNullableType ? null : default(DateTime));
+					result = !string.IsNullOrEmpty(valueText) ? DateTime.Parse(valueText, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind) : (isNullableType ? null : default(DateTime));
 					return true;
 				}
 				else if(valueType == X2DataType.String)
 				{
 					string text = (string)value;
-					result = !string.IsNullOrEmpty(text) ? DateTime.Parse(text, CultureInfo.InvariantCulture) : (isNullableType ? null : default(DateTime));
+					result = !string.IsNullOrEmpty(text) ? DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind) : (isNullableType ? null : default(DateTime));
 					return true;
 				}
 				throw new X2ValueConversionException(valueType, targetType);
@@ -719,10 +719,9 @@ public static class X2TypeConverter
 				// The cast throws OverflowException for integers outside the int range. TryConvert
 				// wraps that as a conversion error.
 				case JTokenType.Integer:    return (int)token;
-				// The double step can lose precision before the decimal conversion, e.g. 0.1
-				// becomes 0.1 only after rounding by the decimal conversion. Values beyond
-				// decimal's range throw.
-				case JTokenType.Float:      return (decimal)(double)token;
+				// A token holding a double is rounded into decimal, e.g. 0.1 stays 0.1; one holding
+				// a decimal keeps all its digits. Values beyond decimal's range throw.
+				case JTokenType.Float:      return (decimal)token;
 				case JTokenType.String:     return (string)token;
 				case JTokenType.Boolean:    return (bool)token;
 
@@ -746,8 +745,8 @@ public static class X2TypeConverter
 				case JTokenType.Object: return token.ToString(Newtonsoft.Json.Formatting.Indented);
 				case JTokenType.Array:  return token.ToString(Newtonsoft.Json.Formatting.Indented);
 
-				case JTokenType.Integer: return ((int)token).ToString(CultureInfo.InvariantCulture);
-				case JTokenType.Float:  return ((decimal)(double)token).ToString(CultureInfo.InvariantCulture);
+				case JTokenType.Integer: return token.ToObject<BigInteger>().ToString(CultureInfo.InvariantCulture);
+				case JTokenType.Float:  return ((decimal)token).ToString(CultureInfo.InvariantCulture);
 				case JTokenType.String: return (string)token;
 				case JTokenType.Boolean: return (bool)token ? "True" : "False";
 
@@ -761,9 +760,9 @@ public static class X2TypeConverter
 						CultureInfo.InvariantCulture);
 				case JTokenType.Guid:    return ((Guid)token).ToString();
 				case JTokenType.Uri:     return ((Uri)token)?.ToString();
-				// The format always shows days, e.g. 90 minutes becomes "0.01:30:00.000". A
-				// negative TimeSpan has no sign in this custom format.
-				case JTokenType.TimeSpan:   return ((TimeSpan)token).ToString(@"d\.hh\:mm\:ss\.fff", CultureInfo.InvariantCulture);
+				// The format always shows days, e.g. 90 minutes becomes "0.01:30:00.000". The
+				// custom format has no sign, so a negative TimeSpan gets a literal "-".
+				case JTokenType.TimeSpan:   return ((TimeSpan)token).ToString((TimeSpan)token < TimeSpan.Zero ? @"\-d\.hh\:mm\:ss\.fff" : @"d\.hh\:mm\:ss\.fff", CultureInfo.InvariantCulture);
 
 				default:    throw new X2ValueConversionException(v("String"));
 				}
@@ -847,7 +846,7 @@ public static class X2TypeConverter
 				case JTokenType.Array:  throw new X2ValueConversionException(v("Decimal"));
 
 				case JTokenType.Integer: return (decimal)(long)token;
-				case JTokenType.Float:  return (decimal)(double)(double)token;
+				case JTokenType.Float:  return (decimal)token;
 				case JTokenType.String:
 					string v2 = (string)token;
 					if(string.IsNullOrEmpty(v2))
@@ -1027,12 +1026,11 @@ public static class X2TypeConverter
 				}
 			}
 
-			// Any JToken-derived target gets the token itself, with no copy and no check that the
-			// token kind matches. For example, a JArray target given a JSON object still returns
-			// the object, and the caller's cast will fail.
+			// Any JToken-derived target gets the token itself, with no copy, when the token is of
+			// that kind. For example, a JArray target given a JSON object is a conversion error.
 			if(typeof(JToken).IsAssignableFrom(targetType))
 			{
-				return token;
+				return targetType.IsInstanceOfType(token) ? token : throw new X2ValueConversionException(v(targetType.Name));
 			}
 
 			if(targetType == typeof(BigInteger))

@@ -13,6 +13,7 @@ namespace TORBEVIA.Pro.X2.Core.Tests
             Assert.Null(X2TypeConverter.ConvertTo<int?>(JValue.CreateNull()));
             Assert.Throws<X2ValueConversionException>(() => "abc".ConvertTo<int>());
             Assert.Throws<X2ValueConversionException>(() => X2TypeConverter.ConvertTo<bool>(new JValue("yes")));
+            Assert.Equal("5000000000", X2TypeConverter.ConvertTo<string>(new JValue(5000000000L)));
 
             Assert.True("7".TryConvertTo<long>(out var seven));
             Assert.Equal(7L, seven);

@@ -106,7 +106,8 @@ namespace TORBEVIA.Pro.X2.Core.Tests
                 Assert.Equal(42, api.GetValue<int>("count", true));
                 Assert.Equal(12.50m, api.GetValue<decimal>("price", true));
                 Assert.True(api.GetValue<bool>("flag", true));
-                Assert.Equal(new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc), api.GetValue<DateTime>("when", true).ToUniversalTime());
+                var when = api.GetValue<DateTime>("when", true);
+                Assert.Equal((new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc), DateTimeKind.Utc), (when, when.Kind));
                 Assert.Equal(new TimeSpan(1, 2, 3, 4), api.GetValue<TimeSpan>("span", true));
                 Assert.Equal(id, api.GetValue<Guid>("id", true));
                 Assert.Equal(1, (int)api.GetValue<JObject>("obj", true)["a"]);
@@ -178,11 +179,12 @@ namespace TORBEVIA.Pro.X2.Core.Tests
                 api.AddOutput(new Dictionary<string, object> { { "a", 1 } }, "value");
                 api.AddOutput(null, "value");
                 api.AddOutput(new JValue(7L), "value");
+                api.AddOutput(new JValue(5000000000L), "value");
 
                 Assert.Throws<X2Exception>(() => api.AddOutput(1, "1a"));
-                Assert.Equal(10, api.GetOutputCount("value"));
+                Assert.Equal(11, api.GetOutputCount("value"));
                 Assert.Equal(1, api.GetOutputCount());
-                Assert.Equal(11, api.GetOutputCount("*"));
+                Assert.Equal(12, api.GetOutputCount("*"));
                 return 0;
             });
 
@@ -192,7 +194,7 @@ namespace TORBEVIA.Pro.X2.Core.Tests
             {
                 ("Integer", "5"), ("Decimal", "2.5"), ("Boolean", "True"), ("Timestamp", "2000-01-02T03:04:05.0000000Z"),
                 ("Duration", "0:01:30:00.0000000"), ("Guid", id.ToString()), ("Array", "[1,2]"), ("Object", "{\"a\":1}"),
-                ("Null", ""), ("Integer", "7"),
+                ("Null", ""), ("Integer", "7"), ("Integer", "5000000000"),
             };
             for (var i = 0; i < expected.Length; i++)
             {

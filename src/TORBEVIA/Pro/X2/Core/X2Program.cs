@@ -145,7 +145,11 @@ namespace TORBEVIA.Pro.X2.Core
                 // was found.
                 var exitCode = Initialize(this._options);
                 if (exitCode.HasValue)
+                {
+                    EndedUtc = DateTime.UtcNow;
+                    ExitCode = exitCode;
                     return exitCode.Value;
+                }
 
                 // make sure we do all output in invariant culture; never allow thread culture (state captured previously) to muck up the output
                 CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
@@ -1146,16 +1150,14 @@ namespace TORBEVIA.Pro.X2.Core
                                     value = null;
                                     break;
                                 case JTokenType.Float:
-                                    // Float tokens go through double before decimal, so the value
-                                    // is limited to double precision; e.g. a JSON 0.1 is read as
-                                    // the nearest double and then rounded into decimal.
-                                    value = (decimal)(double)(JToken)value;
+                                    // A token holding a decimal keeps all its digits; one holding
+                                    // a double is limited to double precision.
+                                    value = (decimal)(JToken)value;
                                     break;
                                 case JTokenType.Integer:
-                                    // Integer tokens are cast to int, so a JSON integer outside
-                                    // the Int32 range fails here instead of being written as Int64
-                                    // or BigInteger.
-                                    value = (int)(JToken)value;
+                                    // Integer tokens are read as BigInteger, so a JSON integer of
+                                    // any size is written.
+                                    value = j.ToObject<BigInteger>();
                                     break;
                                 case JTokenType.String:
                                 case JTokenType.Uri:
