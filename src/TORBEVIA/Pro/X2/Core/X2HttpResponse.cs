@@ -54,7 +54,7 @@ namespace TORBEVIA.Pro.X2.Core
             {
                 CheckDisposed();
                 // Any 2xx code, such as 200, 201 or 204, counts as success.
-                return (int)_response.StatusCode >= 200 && (int)_response.StatusCode <= 299;
+                return ResponseCode >= 200 && ResponseCode <= 299;
             }
         }
 
