@@ -1,4 +1,3 @@
-using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 
 namespace TORBEVIA.Pro.X2.Core {
