@@ -9,8 +9,6 @@ using System.Linq;
 using System.Numerics;
 using System.Text;
 
-using TORBEVIA.Pro.X2.Core;
-
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -47,9 +45,9 @@ public static class X2TypeConverter
 
 	public static bool TryConvertTo<T>(this object value, out T result)
 	{
-		if(TryConvertTo(value, typeof(T), default, out object value2))
+		if(TryConvertTo(value, typeof(T), default, out object converted))
 		{
-			result = (T)value2;
+			result = (T)converted;
 			return true;
 		}
 		result = default;
@@ -58,9 +56,9 @@ public static class X2TypeConverter
 
 	public static bool TryConvertTo<T>(this object value, ValueSource source, out T result)
 	{
-		if(TryConvertTo(value, typeof(T), source, out object value2))
+		if(TryConvertTo(value, typeof(T), source, out object converted))
 		{
-			result = (T)value2;
+			result = (T)converted;
 			return true;
 		}
 		result = default;
@@ -81,7 +79,7 @@ public static class X2TypeConverter
 	public static (string Text, X2DataType Type, string Format) NormalizeValueToX2Specification(object value, string outputFileName = null, string inputName = null)
 	{
 		// JSON null-like tokens and DBNull count as null, the same as a CLR null.
-		if(value is null || (value is JToken token1 && (token1.Type == JTokenType.None || token1.Type == JTokenType.Null || token1.Type == JTokenType.Undefined)) || value == DBNull.Value)
+		if(value is null || (value is JToken emptyToken && (emptyToken.Type == JTokenType.None || emptyToken.Type == JTokenType.Null || emptyToken.Type == JTokenType.Undefined)) || value == DBNull.Value)
 		{
 			if(outputFileName is not null)
 			{
@@ -98,24 +96,25 @@ public static class X2TypeConverter
 			// The exception becomes a flat JSON object and is then written as an Object below.
 			value = SerializeExceptionToJson(ex);
 		}
-		// Done after handling X2Exception because X2Exception is a Dictionary.
-		else if(value is IDictionary dictionary && value is not JToken)
+		// JSON tokens are excluded here because a JObject or JArray is itself a collection; they
+		// are handled below.
+		else if(value is IDictionary && value is not JToken)
 		{
 			// The dictionary keys become property names, using the library's default serializer
 			// rather than DefaultJsonSerializer.
 			value = JObject.FromObject(value);
 		}
-		else if(value is IList list && value is not JToken)
+		else if(value is IList && value is not JToken)
 		{
 			value = JArray.FromObject(value);
 		}
 
-		if(value is JToken token2 && (token2.Type == JTokenType.Object || token2.Type == JTokenType.Array))
+		if(value is JToken containerToken && (containerToken.Type == JTokenType.Object || containerToken.Type == JTokenType.Array))
 		{
 			// JSON objects and arrays are streamed directly to the file or to a builder, so large
 			// values are not first built as one string when a file is used.
 			TextWriter writer;
-			StringBuilder string_builder = null;
+			StringBuilder stringBuilder = null;
 			if(outputFileName is not null)
 			{
 				var fs = new FileStream(outputFileName, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
@@ -123,8 +122,8 @@ public static class X2TypeConverter
 			}
 			else
 			{
-				string_builder = new StringBuilder();
-				writer = new StringWriter(string_builder);
+				stringBuilder = new StringBuilder();
+				writer = new StringWriter(stringBuilder);
 			}
 			using(writer)
 			{
@@ -135,19 +134,19 @@ public static class X2TypeConverter
 					FloatFormatHandling     = FloatFormatHandling.Symbol,
 					Formatting              = Newtonsoft.Json.Formatting.Indented
 				};
-				token2.WriteTo(jsonWriter);
+				containerToken.WriteTo(jsonWriter);
 			}
 			return (
-				string_builder?.ToString(),
-				token2.Type == JTokenType.Object ? X2DataType.Object : X2DataType.Array,
+				stringBuilder?.ToString(),
+				containerToken.Type == JTokenType.Object ? X2DataType.Object : X2DataType.Array,
 				"application/json");
 		}
 		// Any other JSON token is turned into a CLR type by this fallback, i.e. one of the below.
-		else if(value is JToken token3)
+		else if(value is JToken scalarToken)
 		{
 			// DefaultJsonSerializer keeps dates as strings and floats as decimal, so a JSON float
 			// becomes a decimal and a JSON date string stays a string.
-			value = token3.ToObject<object>(DefaultJsonSerializer);
+			value = scalarToken.ToObject<object>(DefaultJsonSerializer);
 		}
 
 		if(value is string text)
@@ -161,11 +160,11 @@ public static class X2TypeConverter
 
 			return (result, X2DataType.String, null);
 		}
-		else if(value is bool flag1)
+		else if(value is bool boolValue)
 		{
 			// This uses fixed "True" or "False" rather than a culture-dependent form, which
 			// matches what the bool parse in TryConvert accepts.
-			string result = flag1 ? "True" : "False";
+			string result = boolValue ? "True" : "False";
 			if(outputFileName is not null)
 			{
 				File.WriteAllText(outputFileName, result);
@@ -174,9 +173,9 @@ public static class X2TypeConverter
 
 			return (result, X2DataType.Boolean, null);
 		}
-		else if(value is int num1)
+		else if(value is int intValue)
 		{
-			string result = num1.ToString(CultureInfo.InvariantCulture);
+			string result = intValue.ToString(CultureInfo.InvariantCulture);
 			if(outputFileName is not null)
 			{
 				File.WriteAllText(outputFileName, result);
@@ -185,9 +184,9 @@ public static class X2TypeConverter
 
 			return (result, X2DataType.Integer, null);
 		}
-		else if(value is decimal num2)
+		else if(value is decimal decimalValue)
 		{
-			string result = num2.ToString(CultureInfo.InvariantCulture);
+			string result = decimalValue.ToString(CultureInfo.InvariantCulture);
 			if(outputFileName is not null)
 			{
 				File.WriteAllText(outputFileName, result);
@@ -249,9 +248,9 @@ public static class X2TypeConverter
 
 			return (result, X2DataType.Guid, null);
 		}
-		else if(value is long num3)
+		else if(value is long longValue)
 		{
-			string result = num3.ToString(CultureInfo.InvariantCulture);
+			string result = longValue.ToString(CultureInfo.InvariantCulture);
 			if(outputFileName is not null)
 			{
 				File.WriteAllText(outputFileName, result);
@@ -312,32 +311,32 @@ public static class X2TypeConverter
 		// A never-thrown exception has no stack trace, so the current stack is used instead.
 		writer.WriteValue(instance.StackTrace ?? Environment.StackTrace);
 
-		var edi = instance.InnerException;
-		int ediIndex = 0;
-		while(edi is not null)
+		var inner = instance.InnerException;
+		int innerIndex = 0;
+		while(inner is not null)
 		{
-			Type ediType = edi.GetType();
+			Type innerType = inner.GetType();
 
-			writer.WritePropertyName($"Inner[{ediIndex}].TypeName");
-			writer.WriteValue(ediType.Name);
+			writer.WritePropertyName($"Inner[{innerIndex}].TypeName");
+			writer.WriteValue(innerType.Name);
 
-			writer.WritePropertyName($"Inner[{ediIndex}].AssemblyQualifiedTypeName");
-			writer.WriteValue(ediType.AssemblyQualifiedName);
+			writer.WritePropertyName($"Inner[{innerIndex}].AssemblyQualifiedTypeName");
+			writer.WriteValue(innerType.AssemblyQualifiedName);
 
-			writer.WritePropertyName($"Inner[{ediIndex}].Message");
-			writer.WriteValue(edi.Message);
+			writer.WritePropertyName($"Inner[{innerIndex}].Message");
+			writer.WriteValue(inner.Message);
 
-			writer.WritePropertyName($"Inner[{ediIndex}].StackTrace");
-			writer.WriteValue(edi.StackTrace);
+			writer.WritePropertyName($"Inner[{innerIndex}].StackTrace");
+			writer.WriteValue(inner.StackTrace);
 
-			edi = edi.InnerException;
-			++ediIndex;
+			inner = inner.InnerException;
+			++innerIndex;
 		}
 
-		if(ediIndex > 0)
+		if(innerIndex > 0)
 		{
 			writer.WritePropertyName($"Inner.Count");
-			writer.WriteValue(ediIndex);
+			writer.WriteValue(innerIndex);
 		}
 
 		writer.WriteEndObject();
@@ -691,7 +690,7 @@ public static class X2TypeConverter
 		{
 			// This builds the common "unsupported conversion" message, naming the token type and
 			// the expected normalized type.
-			string v(string expectedType) => $"Unsupported conversion of JSON token from {token.Type.ToString()} to expected {expectedType}.";
+			string UnsupportedMessage(string expectedType) => $"Unsupported conversion of JSON token from {token.Type.ToString()} to expected {expectedType}.";
 
 			// Convert nullable target types.
 			bool isNullableType = targetType.IsGenericType && targetType.GetGenericTypeDefinition() == typeof(Nullable<>);
@@ -751,12 +750,12 @@ public static class X2TypeConverter
 				case JTokenType.Boolean: return (bool)token ? "True" : "False";
 
 				case JTokenType.Date:
-					DateTime v1 = (DateTime)token;
+					DateTime date = (DateTime)token;
 					// Only millisecond precision is kept here, unlike the seven fractional digits
 					// that normalization writes. For example, 12:00:00.1234567Z becomes
 					// "…T12:00:00.123Z".
-					return v1.ToString(
-						"yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff" + (v1.Kind == DateTimeKind.Utc ? "'Z'" : ""),
+					return date.ToString(
+						"yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff" + (date.Kind == DateTimeKind.Utc ? "'Z'" : ""),
 						CultureInfo.InvariantCulture);
 				case JTokenType.Guid:    return ((Guid)token).ToString();
 				case JTokenType.Uri:     return ((Uri)token)?.ToString();
@@ -764,7 +763,7 @@ public static class X2TypeConverter
 				// custom format has no sign, so a negative TimeSpan gets a literal "-".
 				case JTokenType.TimeSpan:   return ((TimeSpan)token).ToString((TimeSpan)token < TimeSpan.Zero ? @"\-d\.hh\:mm\:ss\.fff" : @"d\.hh\:mm\:ss\.fff", CultureInfo.InvariantCulture);
 
-				default:    throw new X2ValueConversionException(v("String"));
+				default:    throw new X2ValueConversionException(UnsupportedMessage("String"));
 				}
 			}
 
@@ -772,32 +771,32 @@ public static class X2TypeConverter
 			{
 				switch(token.Type)
 				{
-				case JTokenType.Undefined: return isNullableType ? (object)null : throw new X2ValueConversionException(v("Boolean"));
-				case JTokenType.Null: return isNullableType ? (object)null : throw new X2ValueConversionException(v("Boolean"));
-				case JTokenType.None:   return isNullableType ? (object)null : throw new X2ValueConversionException(v("Boolean"));
+				case JTokenType.Undefined: return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Boolean"));
+				case JTokenType.Null: return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Boolean"));
+				case JTokenType.None:   return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Boolean"));
 
-				case JTokenType.Object: throw new X2ValueConversionException(v("Boolean"));
-				case JTokenType.Array:  throw new X2ValueConversionException(v("Boolean"));
+				case JTokenType.Object: throw new X2ValueConversionException(UnsupportedMessage("Boolean"));
+				case JTokenType.Array:  throw new X2ValueConversionException(UnsupportedMessage("Boolean"));
 
-				case JTokenType.Integer: throw new X2ValueConversionException(v("Boolean"));
-				case JTokenType.Float:  throw new X2ValueConversionException(v("Boolean"));
+				case JTokenType.Integer: throw new X2ValueConversionException(UnsupportedMessage("Boolean"));
+				case JTokenType.Float:  throw new X2ValueConversionException(UnsupportedMessage("Boolean"));
 				case JTokenType.String:
-					string v2 = (string)token;
-					if(string.IsNullOrEmpty(v2))
-					return isNullableType ? (object)null : throw new X2ValueConversionException(v("Boolean"));
+					string text = (string)token;
+					if(string.IsNullOrEmpty(text))
+					return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Boolean"));
 
 					// Only "true" or "false", in any casing, are accepted. Other text such as "1"
 					// or "yes" throws.
-					return string.Equals(v2, "True", StringComparison.OrdinalIgnoreCase) ? true :
-						string.Equals(v2, "False", StringComparison.OrdinalIgnoreCase) ? false : throw new X2ValueConversionException(v("Boolean"));
+					return string.Equals(text, "True", StringComparison.OrdinalIgnoreCase) ? true :
+						string.Equals(text, "False", StringComparison.OrdinalIgnoreCase) ? false : throw new X2ValueConversionException(UnsupportedMessage("Boolean"));
 				case JTokenType.Boolean: return (bool)token;
 
-				case JTokenType.Date:       throw new X2ValueConversionException(v("Boolean"));
-				case JTokenType.Guid:       throw new X2ValueConversionException(v("Boolean"));
-				case JTokenType.Uri:        throw new X2ValueConversionException(v("Boolean"));
-				case JTokenType.TimeSpan:   throw new X2ValueConversionException(v("Boolean"));
+				case JTokenType.Date:       throw new X2ValueConversionException(UnsupportedMessage("Boolean"));
+				case JTokenType.Guid:       throw new X2ValueConversionException(UnsupportedMessage("Boolean"));
+				case JTokenType.Uri:        throw new X2ValueConversionException(UnsupportedMessage("Boolean"));
+				case JTokenType.TimeSpan:   throw new X2ValueConversionException(UnsupportedMessage("Boolean"));
 
-				default: throw new X2ValueConversionException(v("Boolean"));
+				default: throw new X2ValueConversionException(UnsupportedMessage("Boolean"));
 				}
 			}
 
@@ -805,32 +804,32 @@ public static class X2TypeConverter
 			{
 				switch(token.Type)
 				{
-				case JTokenType.Undefined: return isNullableType ? (object)null : throw new X2ValueConversionException(v("Integer"));
-				case JTokenType.Null: return isNullableType ? (object)null : throw new X2ValueConversionException(v("Integer"));
-				case JTokenType.None:   return isNullableType ? (object)null : throw new X2ValueConversionException(v("Integer"));
+				case JTokenType.Undefined: return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Integer"));
+				case JTokenType.Null: return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Integer"));
+				case JTokenType.None:   return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 
-				case JTokenType.Object: throw new X2ValueConversionException(v("Integer"));
-				case JTokenType.Array:  throw new X2ValueConversionException(v("Integer"));
+				case JTokenType.Object: throw new X2ValueConversionException(UnsupportedMessage("Integer"));
+				case JTokenType.Array:  throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 
 				// This goes through long, so JSON integers outside the long range or the int range
 				// throw on the cast.
 				case JTokenType.Integer: return (int)(long)token;
-				case JTokenType.Float:  throw new X2ValueConversionException(v("Integer"));
+				case JTokenType.Float:  throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 				case JTokenType.String:
-					string v2 = (string)token;
-					if(string.IsNullOrEmpty(v2))
-						return isNullableType ? (object)null : throw new X2ValueConversionException(v("Integer"));
+					string text = (string)token;
+					if(string.IsNullOrEmpty(text))
+						return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 
-					if(int.TryParse(v2, NumberStyles.Integer, CultureInfo.InvariantCulture, out int retValue)) return retValue;
-					throw new X2ValueConversionException("String value is not an Integer: " + v2);
-				case JTokenType.Boolean: throw new X2ValueConversionException(v("Integer"));
+					if(int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int retValue)) return retValue;
+					throw new X2ValueConversionException("String value is not an Integer: " + text);
+				case JTokenType.Boolean: throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 
-				case JTokenType.Date:       throw new X2ValueConversionException(v("Integer"));
-				case JTokenType.Guid:       throw new X2ValueConversionException(v("Integer"));
-				case JTokenType.Uri:        throw new X2ValueConversionException(v("Integer"));
-				case JTokenType.TimeSpan:   throw new X2ValueConversionException(v("Integer"));
+				case JTokenType.Date:       throw new X2ValueConversionException(UnsupportedMessage("Integer"));
+				case JTokenType.Guid:       throw new X2ValueConversionException(UnsupportedMessage("Integer"));
+				case JTokenType.Uri:        throw new X2ValueConversionException(UnsupportedMessage("Integer"));
+				case JTokenType.TimeSpan:   throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 
-				default: throw new X2ValueConversionException(v("Integer"));
+				default: throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 				}
 			}
 
@@ -838,30 +837,30 @@ public static class X2TypeConverter
 			{
 				switch(token.Type)
 				{
-				case JTokenType.Undefined: return isNullableType ? (object)null : throw new X2ValueConversionException(v("Decimal"));
-				case JTokenType.Null: return isNullableType ? (object)null : throw new X2ValueConversionException(v("Decimal"));
-				case JTokenType.None:   return isNullableType ? (object)null : throw new X2ValueConversionException(v("Decimal"));
+				case JTokenType.Undefined: return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Decimal"));
+				case JTokenType.Null: return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Decimal"));
+				case JTokenType.None:   return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Decimal"));
 
-				case JTokenType.Object: throw new X2ValueConversionException(v("Decimal"));
-				case JTokenType.Array:  throw new X2ValueConversionException(v("Decimal"));
+				case JTokenType.Object: throw new X2ValueConversionException(UnsupportedMessage("Decimal"));
+				case JTokenType.Array:  throw new X2ValueConversionException(UnsupportedMessage("Decimal"));
 
 				case JTokenType.Integer: return (decimal)(long)token;
 				case JTokenType.Float:  return (decimal)token;
 				case JTokenType.String:
-					string v2 = (string)token;
-					if(string.IsNullOrEmpty(v2))
-						return isNullableType ? (object)null : throw new X2ValueConversionException(v("Decimal"));
+					string text = (string)token;
+					if(string.IsNullOrEmpty(text))
+						return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Decimal"));
 
-					if(decimal.TryParse(v2, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal retValue)) return retValue;
-					throw new X2ValueConversionException("String value is not a Decimal: " + v2);
-				case JTokenType.Boolean: throw new X2ValueConversionException(v("Decimal"));
+					if(decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal retValue)) return retValue;
+					throw new X2ValueConversionException("String value is not a Decimal: " + text);
+				case JTokenType.Boolean: throw new X2ValueConversionException(UnsupportedMessage("Decimal"));
 
-				case JTokenType.Date:       throw new X2ValueConversionException(v("Decimal"));
-				case JTokenType.Guid:       throw new X2ValueConversionException(v("Decimal"));
-				case JTokenType.Uri:        throw new X2ValueConversionException(v("Decimal"));
-				case JTokenType.TimeSpan:   throw new X2ValueConversionException(v("Decimal"));
+				case JTokenType.Date:       throw new X2ValueConversionException(UnsupportedMessage("Decimal"));
+				case JTokenType.Guid:       throw new X2ValueConversionException(UnsupportedMessage("Decimal"));
+				case JTokenType.Uri:        throw new X2ValueConversionException(UnsupportedMessage("Decimal"));
+				case JTokenType.TimeSpan:   throw new X2ValueConversionException(UnsupportedMessage("Decimal"));
 
-				default: throw new X2ValueConversionException(v("Decimal"));
+				default: throw new X2ValueConversionException(UnsupportedMessage("Decimal"));
 				}
 			}
 
@@ -869,32 +868,32 @@ public static class X2TypeConverter
 			{
 				switch(token.Type)
 				{
-				case JTokenType.Undefined: return isNullableType ? (object)null : throw new X2ValueConversionException(v("Timestamp"));
-				case JTokenType.Null: return isNullableType ? (object)null : throw new X2ValueConversionException(v("Timestamp"));
-				case JTokenType.None:   return isNullableType ? (object)null : throw new X2ValueConversionException(v("Timestamp"));
+				case JTokenType.Undefined: return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
+				case JTokenType.Null: return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
+				case JTokenType.None:   return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
 
-				case JTokenType.Object: throw new X2ValueConversionException(v("Timestamp"));
-				case JTokenType.Array:  throw new X2ValueConversionException(v("Timestamp"));
+				case JTokenType.Object: throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
+				case JTokenType.Array:  throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
 
-				case JTokenType.Integer: throw new X2ValueConversionException(v("Timestamp"));
-				case JTokenType.Float:  throw new X2ValueConversionException(v("Timestamp"));
+				case JTokenType.Integer: throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
+				case JTokenType.Float:  throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
 				case JTokenType.String:
-					string v2 = (string)token;
-					if(string.IsNullOrEmpty(v2))
-						return isNullableType ? (object)null : throw new X2ValueConversionException(v("Timestamp"));
+					string text = (string)token;
+					if(string.IsNullOrEmpty(text))
+						return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
 
 					// With RoundtripKind, a "Z" suffix yields a Utc kind and no offset yields
 					// Unspecified, so the kind written by normalization is kept.
-					if(DateTime.TryParse(v2, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime retValue)) return retValue;
-					throw new X2ValueConversionException("String value is not a Timestamp: " + v2);
-				case JTokenType.Boolean: throw new X2ValueConversionException(v("Timestamp"));
+					if(DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime retValue)) return retValue;
+					throw new X2ValueConversionException("String value is not a Timestamp: " + text);
+				case JTokenType.Boolean: throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
 
 				case JTokenType.Date: return (DateTime)token;
-				case JTokenType.Guid: throw new X2ValueConversionException(v("Timestamp"));
-				case JTokenType.Uri:  throw new X2ValueConversionException(v("Timestamp"));
-				case JTokenType.TimeSpan: throw new X2ValueConversionException(v("Timestamp"));
+				case JTokenType.Guid: throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
+				case JTokenType.Uri:  throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
+				case JTokenType.TimeSpan: throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
 
-				default: throw new X2ValueConversionException(v("Timestamp"));
+				default: throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
 				}
 			}
 
@@ -902,32 +901,32 @@ public static class X2TypeConverter
 			{
 				switch(token.Type)
 				{
-				case JTokenType.Undefined: return isNullableType ? (object)null : throw new X2ValueConversionException(v("Timestamp"));
-				case JTokenType.Null: return isNullableType ? (object)null : throw new X2ValueConversionException(v("Timestamp"));
-				case JTokenType.None:   return isNullableType ? (object)null : throw new X2ValueConversionException(v("Timestamp"));
+				case JTokenType.Undefined: return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
+				case JTokenType.Null: return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
+				case JTokenType.None:   return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
 
-				case JTokenType.Object: throw new X2ValueConversionException(v("Timestamp"));
-				case JTokenType.Array:  throw new X2ValueConversionException(v("Timestamp"));
+				case JTokenType.Object: throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
+				case JTokenType.Array:  throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
 
-				case JTokenType.Integer: throw new X2ValueConversionException(v("Timestamp"));
-				case JTokenType.Float:  throw new X2ValueConversionException(v("Timestamp"));
+				case JTokenType.Integer: throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
+				case JTokenType.Float:  throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
 				case JTokenType.String:
-					string v2 = (string)token;
-					if(string.IsNullOrEmpty(v2))
-						return isNullableType ? (object)null : throw new X2ValueConversionException(v("Timestamp"));
+					string text = (string)token;
+					if(string.IsNullOrEmpty(text))
+						return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
 
-					if(DateTimeOffset.TryParse(v2, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTimeOffset retValue)) return retValue;
-					throw new X2ValueConversionException("String value is not a Timestamp: " + v2);
-				case JTokenType.Boolean: throw new X2ValueConversionException(v("Timestamp"));
+					if(DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTimeOffset retValue)) return retValue;
+					throw new X2ValueConversionException("String value is not a Timestamp: " + text);
+				case JTokenType.Boolean: throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
 
 				// An Unspecified or Local DateTime takes the machine's local offset in this
 				// constructor, while a Utc one gets offset zero.
 				case JTokenType.Date: return new DateTimeOffset((DateTime)token);
-				case JTokenType.Guid: throw new X2ValueConversionException(v("Timestamp"));
-				case JTokenType.Uri:  throw new X2ValueConversionException(v("Timestamp"));
-				case JTokenType.TimeSpan: throw new X2ValueConversionException(v("Timestamp"));
+				case JTokenType.Guid: throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
+				case JTokenType.Uri:  throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
+				case JTokenType.TimeSpan: throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
 
-				default: throw new X2ValueConversionException(v("Timestamp"));
+				default: throw new X2ValueConversionException(UnsupportedMessage("Timestamp"));
 				}
 			}
 
@@ -935,32 +934,32 @@ public static class X2TypeConverter
 			{
 				switch(token.Type)
 				{
-				case JTokenType.Undefined: return isNullableType ? (object)null : throw new X2ValueConversionException(v("Duration"));
-				case JTokenType.Null: return isNullableType ? (object)null : throw new X2ValueConversionException(v("Duration"));
-				case JTokenType.None:   return isNullableType ? (object)null : throw new X2ValueConversionException(v("Duration"));
+				case JTokenType.Undefined: return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Duration"));
+				case JTokenType.Null: return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Duration"));
+				case JTokenType.None:   return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Duration"));
 
-				case JTokenType.Object: throw new X2ValueConversionException(v("Duration"));
-				case JTokenType.Array:  throw new X2ValueConversionException(v("Duration"));
+				case JTokenType.Object: throw new X2ValueConversionException(UnsupportedMessage("Duration"));
+				case JTokenType.Array:  throw new X2ValueConversionException(UnsupportedMessage("Duration"));
 
-				case JTokenType.Integer: throw new X2ValueConversionException(v("Duration"));
-				case JTokenType.Float:  throw new X2ValueConversionException(v("Duration"));
+				case JTokenType.Integer: throw new X2ValueConversionException(UnsupportedMessage("Duration"));
+				case JTokenType.Float:  throw new X2ValueConversionException(UnsupportedMessage("Duration"));
 				case JTokenType.String:
-					string v2 = (string)token;
-					if(string.IsNullOrEmpty(v2))
-						return isNullableType ? (object)null : throw new X2ValueConversionException(v("Duration"));
+					string text = (string)token;
+					if(string.IsNullOrEmpty(text))
+						return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Duration"));
 
 					// TimeSpan text uses the "[-][d.]hh:mm:ss[.fffffff]" layouts. For example,
 					// "1.02:03:04" means 1 day, 2 hours, 3 minutes and 4 seconds.
-					if(TimeSpan.TryParse(v2, CultureInfo.InvariantCulture, out TimeSpan retValue)) return retValue;
-					throw new X2ValueConversionException("String value is not a Duration: " + v2);
-				case JTokenType.Boolean: throw new X2ValueConversionException(v("Duration"));
+					if(TimeSpan.TryParse(text, CultureInfo.InvariantCulture, out TimeSpan retValue)) return retValue;
+					throw new X2ValueConversionException("String value is not a Duration: " + text);
+				case JTokenType.Boolean: throw new X2ValueConversionException(UnsupportedMessage("Duration"));
 
-				case JTokenType.Date: throw new X2ValueConversionException(v("Duration"));
-				case JTokenType.Guid: throw new X2ValueConversionException(v("Duration"));
-				case JTokenType.Uri:  throw new X2ValueConversionException(v("Duration"));
+				case JTokenType.Date: throw new X2ValueConversionException(UnsupportedMessage("Duration"));
+				case JTokenType.Guid: throw new X2ValueConversionException(UnsupportedMessage("Duration"));
+				case JTokenType.Uri:  throw new X2ValueConversionException(UnsupportedMessage("Duration"));
 				case JTokenType.TimeSpan: return (TimeSpan)token;
 
-				default: throw new X2ValueConversionException(v("Duration"));
+				default: throw new X2ValueConversionException(UnsupportedMessage("Duration"));
 				}
 			}
 
@@ -968,30 +967,30 @@ public static class X2TypeConverter
 			{
 				switch(token.Type)
 				{
-				case JTokenType.Undefined: return isNullableType ? (object)null : throw new X2ValueConversionException(v("Guid"));
-				case JTokenType.Null: return isNullableType ? (object)null : throw new X2ValueConversionException(v("Guid"));
-				case JTokenType.None:   return isNullableType ? (object)null : throw new X2ValueConversionException(v("Guid"));
+				case JTokenType.Undefined: return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Guid"));
+				case JTokenType.Null: return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Guid"));
+				case JTokenType.None:   return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Guid"));
 
-				case JTokenType.Object: throw new X2ValueConversionException(v("Guid"));
-				case JTokenType.Array:  throw new X2ValueConversionException(v("Guid"));
+				case JTokenType.Object: throw new X2ValueConversionException(UnsupportedMessage("Guid"));
+				case JTokenType.Array:  throw new X2ValueConversionException(UnsupportedMessage("Guid"));
 
-				case JTokenType.Integer: throw new X2ValueConversionException(v("Guid"));
-				case JTokenType.Float:  throw new X2ValueConversionException(v("Guid"));
+				case JTokenType.Integer: throw new X2ValueConversionException(UnsupportedMessage("Guid"));
+				case JTokenType.Float:  throw new X2ValueConversionException(UnsupportedMessage("Guid"));
 				case JTokenType.String:
-					string v2 = (string)token;
-					if(string.IsNullOrEmpty(v2))
-						return isNullableType ? (object)null : throw new X2ValueConversionException(v("Guid"));
+					string text = (string)token;
+					if(string.IsNullOrEmpty(text))
+						return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Guid"));
 
-					if(Guid.TryParse(v2, out Guid retValue)) return retValue;
-					throw new X2ValueConversionException("String value is not a Guid: " + v2);
-				case JTokenType.Boolean: throw new X2ValueConversionException(v("Guid"));
+					if(Guid.TryParse(text, out Guid retValue)) return retValue;
+					throw new X2ValueConversionException("String value is not a Guid: " + text);
+				case JTokenType.Boolean: throw new X2ValueConversionException(UnsupportedMessage("Guid"));
 
-				case JTokenType.Date: throw new X2ValueConversionException(v("Guid"));
+				case JTokenType.Date: throw new X2ValueConversionException(UnsupportedMessage("Guid"));
 				case JTokenType.Guid: return (Guid)token;
-				case JTokenType.Uri:  throw new X2ValueConversionException(v("Guid"));
-				case JTokenType.TimeSpan: throw new X2ValueConversionException(v("Guid"));
+				case JTokenType.Uri:  throw new X2ValueConversionException(UnsupportedMessage("Guid"));
+				case JTokenType.TimeSpan: throw new X2ValueConversionException(UnsupportedMessage("Guid"));
 
-				default: throw new X2ValueConversionException(v("Guid"));
+				default: throw new X2ValueConversionException(UnsupportedMessage("Guid"));
 				}
 			}
 
@@ -999,30 +998,30 @@ public static class X2TypeConverter
 			{
 				switch(token.Type)
 				{
-				case JTokenType.Undefined: return isNullableType ? (object)null : throw new X2ValueConversionException(v("Integer"));
-				case JTokenType.Null: return isNullableType ? (object)null : throw new X2ValueConversionException(v("Integer"));
-				case JTokenType.None:   return isNullableType ? (object)null : throw new X2ValueConversionException(v("Integer"));
+				case JTokenType.Undefined: return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Integer"));
+				case JTokenType.Null: return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Integer"));
+				case JTokenType.None:   return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 
-				case JTokenType.Object: throw new X2ValueConversionException(v("Integer"));
-				case JTokenType.Array:  throw new X2ValueConversionException(v("Integer"));
+				case JTokenType.Object: throw new X2ValueConversionException(UnsupportedMessage("Integer"));
+				case JTokenType.Array:  throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 
 				case JTokenType.Integer: return (long)token;
-				case JTokenType.Float:  throw new X2ValueConversionException(v("Integer"));
+				case JTokenType.Float:  throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 				case JTokenType.String:
-					string v2 = (string)token;
-					if(string.IsNullOrEmpty(v2))
-						return isNullableType ? (object)null : throw new X2ValueConversionException(v("Integer"));
+					string text = (string)token;
+					if(string.IsNullOrEmpty(text))
+						return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 
-					if(long.TryParse(v2, NumberStyles.Integer, CultureInfo.InvariantCulture, out long retValue)) return retValue;
-					throw new X2ValueConversionException("String value is not an Integer: " + v2);
-				case JTokenType.Boolean: throw new X2ValueConversionException(v("Integer"));
+					if(long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out long retValue)) return retValue;
+					throw new X2ValueConversionException("String value is not an Integer: " + text);
+				case JTokenType.Boolean: throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 
-				case JTokenType.Date:       throw new X2ValueConversionException(v("Integer"));
-				case JTokenType.Guid:       throw new X2ValueConversionException(v("Integer"));
-				case JTokenType.Uri:        throw new X2ValueConversionException(v("Integer"));
-				case JTokenType.TimeSpan:   throw new X2ValueConversionException(v("Integer"));
+				case JTokenType.Date:       throw new X2ValueConversionException(UnsupportedMessage("Integer"));
+				case JTokenType.Guid:       throw new X2ValueConversionException(UnsupportedMessage("Integer"));
+				case JTokenType.Uri:        throw new X2ValueConversionException(UnsupportedMessage("Integer"));
+				case JTokenType.TimeSpan:   throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 
-				default: throw new X2ValueConversionException(v("Integer"));
+				default: throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 				}
 			}
 
@@ -1030,39 +1029,39 @@ public static class X2TypeConverter
 			// that kind. For example, a JArray target given a JSON object is a conversion error.
 			if(typeof(JToken).IsAssignableFrom(targetType))
 			{
-				return targetType.IsInstanceOfType(token) ? token : throw new X2ValueConversionException(v(targetType.Name));
+				return targetType.IsInstanceOfType(token) ? token : throw new X2ValueConversionException(UnsupportedMessage(targetType.Name));
 			}
 
 			if(targetType == typeof(BigInteger))
 			{
 				switch(token.Type)
 				{
-				case JTokenType.Undefined: return isNullableType ? (object)null : throw new X2ValueConversionException(v("Integer"));
-				case JTokenType.Null: return isNullableType ? (object)null : throw new X2ValueConversionException(v("Integer"));
-				case JTokenType.None:   return isNullableType ? (object)null : throw new X2ValueConversionException(v("Integer"));
+				case JTokenType.Undefined: return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Integer"));
+				case JTokenType.Null: return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Integer"));
+				case JTokenType.None:   return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 
-				case JTokenType.Object: throw new X2ValueConversionException(v("Integer"));
-				case JTokenType.Array:  throw new X2ValueConversionException(v("Integer"));
+				case JTokenType.Object: throw new X2ValueConversionException(UnsupportedMessage("Integer"));
+				case JTokenType.Array:  throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 
 				// JSON integers are read through long, so a token holding a value beyond the long
 				// range throws here. A BigInteger string does not have that limit.
 				case JTokenType.Integer: return new BigInteger((long)token);
-				case JTokenType.Float:  throw new X2ValueConversionException(v("Integer"));
+				case JTokenType.Float:  throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 				case JTokenType.String:
-					string v2 = (string)token;
-					if(string.IsNullOrEmpty(v2))
-						return isNullableType ? (object)null : throw new X2ValueConversionException(v("Integer"));
+					string text = (string)token;
+					if(string.IsNullOrEmpty(text))
+						return isNullableType ? (object)null : throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 
-					if(BigInteger.TryParse(v2, NumberStyles.Integer, CultureInfo.InvariantCulture, out BigInteger retValue)) return retValue;
-					throw new X2ValueConversionException("String value is not an Integer: " + v2);
-				case JTokenType.Boolean: throw new X2ValueConversionException(v("Integer"));
+					if(BigInteger.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out BigInteger retValue)) return retValue;
+					throw new X2ValueConversionException("String value is not an Integer: " + text);
+				case JTokenType.Boolean: throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 
-				case JTokenType.Date:       throw new X2ValueConversionException(v("Integer"));
-				case JTokenType.Guid:       throw new X2ValueConversionException(v("Integer"));
-				case JTokenType.Uri:        throw new X2ValueConversionException(v("Integer"));
-				case JTokenType.TimeSpan:   throw new X2ValueConversionException(v("Integer"));
+				case JTokenType.Date:       throw new X2ValueConversionException(UnsupportedMessage("Integer"));
+				case JTokenType.Guid:       throw new X2ValueConversionException(UnsupportedMessage("Integer"));
+				case JTokenType.Uri:        throw new X2ValueConversionException(UnsupportedMessage("Integer"));
+				case JTokenType.TimeSpan:   throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 
-				default: throw new X2ValueConversionException(v("Integer"));
+				default: throw new X2ValueConversionException(UnsupportedMessage("Integer"));
 				}
 			}
 
