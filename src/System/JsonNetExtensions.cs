@@ -8,7 +8,7 @@ namespace System {
             // Dots always separate levels, so a key that itself contains a dot cannot be reached.
             // For example "a.b" reads property b of object a.
             var comps = path.Split('.');
-            var current = (JObject)obj;
+            var current = obj;
             for(var i = 0; i < comps.Length; ++i) {
                 var prop = comps[i];
                 // Each level is matched regardless of case.

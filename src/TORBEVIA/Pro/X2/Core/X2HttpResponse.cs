@@ -70,15 +70,13 @@ namespace TORBEVIA.Pro.X2.Core
         public string? GetSingleHeaderValue(int index)
         {
             CheckDisposed();
-            string? headerValue = _response.Headers[index];
-            return headerValue;
+            return _response.Headers[index];
         }
 
         public string? GetSingleHeaderValue(string name)
         {
             CheckDisposed();
-            string? headerValue = _response.GetResponseHeader(name);
-            return headerValue;
+            return _response.GetResponseHeader(name);
         }
 
         public int CookieCount
@@ -94,15 +92,13 @@ namespace TORBEVIA.Pro.X2.Core
         {
             CheckDisposed();
             // Indexing past CookieCount throws, rather than returning null.
-            var cookie = _response.Cookies[index];
-            return cookie?.Value;
+            return _response.Cookies[index]?.Value;
         }
 
         public string? GetSingleCookieValue(string name)
         {
             CheckDisposed();
-            var cookie = _response.Cookies[name];
-            return cookie?.Value;
+            return _response.Cookies[name]?.Value;
         }
 
         public X2HttpResponseContent Content { get; }

@@ -649,7 +649,7 @@ namespace TORBEVIA.Pro.X2.Core
                         s = File.ReadAllText(fncontent, Encoding.UTF8).Trim();
                         break;
                 }
-                var x = new X2InputValueMetadata()
+                return new X2InputValueMetadata()
                 {
                     Input = input,
                     Index = index,
@@ -659,8 +659,6 @@ namespace TORBEVIA.Pro.X2.Core
                     NonFileContent = s,
                     Name = (string)m["Name"],
                 };
-
-                return x;
             }
             catch (Exception e)
             {
@@ -690,8 +688,7 @@ namespace TORBEVIA.Pro.X2.Core
                 // A value counts as missing when there is no metadata, when its type is Null, or
                 // when a non-file value has empty content; a File value with zero bytes still
                 // counts as present.
-                var t = m == null || m.DataType == X2DataType.Null || (m.DataType != X2DataType.File && String.IsNullOrEmpty(m.NonFileContent));
-                if (t)
+                if (m == null || m.DataType == X2DataType.Null || (m.DataType != X2DataType.File && String.IsNullOrEmpty(m.NonFileContent)))
                 {
                     throw new X2Exception($"Program requires a non-empty value for input '{input}' at index {index}.");
                 }
@@ -718,10 +715,8 @@ namespace TORBEVIA.Pro.X2.Core
 
         public T GetValue<T>(string input, bool required, int index = 0)
         {
-            X2InputValueMetadata m;
-
             // Internal call does validation and all file read operations
-            m = this.InternalGetInputValueMetadata(input, index);
+            var m = this.InternalGetInputValueMetadata(input, index);
 
             var isnull = m == null || m.DataType == X2DataType.Null || (m.DataType != X2DataType.File && String.IsNullOrEmpty(m.NonFileContent));
             if (isnull)
@@ -962,15 +957,7 @@ namespace TORBEVIA.Pro.X2.Core
             if (String.IsNullOrEmpty(dout) || !Directory.Exists(dout))
                 throw new X2Exception("Environment output location is not defined or does not exist.");
 
-            Exception ex = null;
-            switch (value)
-            {
-                case Exception e:
-                    ex = e;
-                    break;
-            }
-
-            if (ex != null)
+            if (value is Exception ex)
             {
                 // An exception is always written under the fixed name "@error", whatever name the
                 // caller passed, and its content is the JSON from X2Exception.ToJson.
@@ -1152,7 +1139,7 @@ namespace TORBEVIA.Pro.X2.Core
                                 case JTokenType.Float:
                                     // A token holding a decimal keeps all its digits; one holding
                                     // a double is limited to double precision.
-                                    value = (decimal)(JToken)value;
+                                    value = (decimal)j;
                                     break;
                                 case JTokenType.Integer:
                                     // Integer tokens are read as BigInteger, so a JSON integer of
@@ -1161,19 +1148,19 @@ namespace TORBEVIA.Pro.X2.Core
                                     break;
                                 case JTokenType.String:
                                 case JTokenType.Uri:
-                                    value = (string)(JToken)value;
+                                    value = (string)j;
                                     break;
                                 case JTokenType.Boolean:
-                                    value = (bool)(JToken)value;
+                                    value = (bool)j;
                                     break;
                                 case JTokenType.Date:
-                                    value = (DateTime)(JToken)value;
+                                    value = (DateTime)j;
                                     break;
                                 case JTokenType.Guid:
-                                    value = (Guid)(JToken)value;
+                                    value = (Guid)j;
                                     break;
                                 case JTokenType.TimeSpan:
-                                    value = (TimeSpan)(JToken)value;
+                                    value = (TimeSpan)j;
                                     break;
                                 default:
                                     throw new X2Exception($"Unsupported output value JSON token type: {j.Type.ToString()}");
