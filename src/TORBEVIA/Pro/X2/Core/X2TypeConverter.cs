@@ -761,7 +761,9 @@ public static class X2TypeConverter
 				case JTokenType.Uri:     return ((Uri)token)?.ToString();
 				// The format always shows days, e.g. 90 minutes becomes "0.01:30:00.000". The
 				// custom format has no sign, so a negative TimeSpan gets a literal "-".
-				case JTokenType.TimeSpan:   return ((TimeSpan)token).ToString((TimeSpan)token < TimeSpan.Zero ? @"\-d\.hh\:mm\:ss\.fff" : @"d\.hh\:mm\:ss\.fff", CultureInfo.InvariantCulture);
+				case JTokenType.TimeSpan:
+					TimeSpan span = (TimeSpan)token;
+					return span.ToString(span < TimeSpan.Zero ? @"\-d\.hh\:mm\:ss\.fff" : @"d\.hh\:mm\:ss\.fff", CultureInfo.InvariantCulture);
 
 				default:    throw new X2ValueConversionException(UnsupportedMessage("String"));
 				}
